@@ -11,7 +11,11 @@ namespace Utility
         LL_SERIOUS_ERROR = 1,
         LL_SUB_FUNC,
         LL_NORMAL_LOG,
-        LL_TRACE_LOG
+        LL_TRACE_LOG,
+        ERROR = LL_SERIOUS_ERROR,
+        WARN = LL_SUB_FUNC,
+        INFO = LL_NORMAL_LOG,
+        DEBUG = LL_TRACE_LOG
     }
     public class Logger
     {

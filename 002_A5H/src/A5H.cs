@@ -363,8 +363,8 @@ namespace A5H
             });
 
             // Repeated ids for a held key are dropped. A Release with no pending key also stops
-            // here, because both values are 0.
-            if (keyId == lastKeyId) // 重複值
+            // here.
+            if (keyId == lastKeyId || (keyId == (int)Keys.Release && lastKeyId == 0)) // 重複值
             {
                 return;
             }
@@ -424,6 +424,8 @@ namespace A5H
         }
 
         #region Log
+
+        private static readonly Logger Logger = new Logger("A5H");
 
         private static void WriteLog(LOG_LEVEL level, string log)
         {

@@ -71,8 +71,8 @@ namespace KeyboardHook
         /// </summary>
         public void UpdateKeyFlags()
         {
-            // key3 is not reset here, so clearing Keys leaves the previous main key in place.
             HasShift = HasCtrl = HasAlt = false;
+            key3 = Key.None;
             for (int i = 0; i < Keys.Length; i++)
             {
                 if (Keys[i] == Key.LeftShift) HasShift = true;

@@ -280,7 +280,7 @@ namespace KeyboardHook
         /// <summary>
         /// Used to detect valid key inputs
         /// </summary>
-        private void ConfigWindow_OnPreviewKeyDown(object sender, KeyEventArgs e)
+        private void ConfigWindow_OnPreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
             // Key presses are ignored unless the main-key box has been clicked.
             if (!isWaitingKey)

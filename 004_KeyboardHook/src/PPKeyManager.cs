@@ -625,11 +625,11 @@ namespace KeyboardHook
                         // A missing Version is null. Version's less-than operator treats null as
                         // older, so a file without a version is upgraded too. The file is
                         // rewritten only when the upgrade added something.
+                        table = temp.SettingTable;
                         if (UpgradeKeyMap(temp.SettingTable, temp.Version))
                         {
                             Save();
                         }
-                        table = temp.SettingTable;
                         return true;
                     }
                 }
