@@ -15,7 +15,7 @@ namespace Tests
     public class KeyboardHookTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "KeySetting" + Guid.NewGuid().ToString("N"));
-        private string File_ => Path.Combine(dir, "KeySetting.json");
+        private string SettingFile => Path.Combine(dir, "KeySetting.json");
 
         /// <summary>
         /// Mono has no PresentationCore, so the first compile of Save, which names MessageHandler
@@ -40,7 +40,7 @@ namespace Tests
         private void Write(object content)
         {
             Directory.CreateDirectory(dir);
-            File.WriteAllText(File_, JsonConvert.SerializeObject(content));
+            File.WriteAllText(SettingFile, JsonConvert.SerializeObject(content));
         }
 
         [Fact]
@@ -58,7 +58,7 @@ namespace Tests
             Assert.True(PPKeyManager.Load(dir));
             Assert.Equal(Sorted(Key.LeftAlt, Key.F9), PPKeyManager.GetKeyByCommand(Command.Settings));
             Assert.Empty(PPKeyManager.GetKeyByCommand(Command.Undo));
-            Assert.Equal("2.0.0.0", JsonConvert.DeserializeObject<SaveObject>(File.ReadAllText(File_)).Version.ToString());
+            Assert.Equal("2.0.0.0", JsonConvert.DeserializeObject<SaveObject>(File.ReadAllText(SettingFile)).Version.ToString());
         }
 
         [Fact]
@@ -88,7 +88,7 @@ namespace Tests
 
             Assert.Equal(Sorted(Key.LeftAlt, Key.U), PPKeyManager.GetKeyByCommand(Command.Undo));
             Assert.Equal(Sorted(Key.LeftCtrl, Key.LeftShift, Key.Y), PPKeyManager.GetKeyByCommand(Command.CloudWhiteboard));
-            var saved = JsonConvert.DeserializeObject<SaveObject>(File.ReadAllText(File_));
+            var saved = JsonConvert.DeserializeObject<SaveObject>(File.ReadAllText(SettingFile));
             Assert.Equal(new Version(2, 0, 0, 0), saved.Version);
             Assert.Equal(3, saved.SettingTable.Count);
         }
@@ -105,7 +105,7 @@ namespace Tests
             Assert.True(PPKeyManager.Load(dir));
 
             Assert.Equal(Sorted(Key.LeftCtrl, Key.LeftShift, Key.M), PPKeyManager.GetKeyByCommand(Command.MinMaximize));
-            var saved = JsonConvert.DeserializeObject<SaveObject>(File.ReadAllText(File_));
+            var saved = JsonConvert.DeserializeObject<SaveObject>(File.ReadAllText(SettingFile));
             Assert.Equal(new Version(2, 0, 0, 0), saved.Version);
             Assert.Equal(Sorted(Key.LeftAlt, Key.U), saved.SettingTable[Command.Undo]);
             Assert.True(saved.SettingTable.ContainsKey(Command.MinMaximize));
@@ -115,11 +115,11 @@ namespace Tests
         public void FileWithUnknownCommandsIsDeletedAndDefaultsLoad()
         {
             Directory.CreateDirectory(dir);
-            File.WriteAllText(File_, "{\"Version\":\"2.0.0.0\",\"SettingTable\":{\"NoSuchCommand\":[44]}}");
+            File.WriteAllText(SettingFile, "{\"Version\":\"2.0.0.0\",\"SettingTable\":{\"NoSuchCommand\":[44]}}");
 
             Assert.True(PPKeyManager.InitSetting(dir));
 
-            Assert.False(File.Exists(File_));
+            Assert.False(File.Exists(SettingFile));
             Assert.Equal(Sorted(Key.LeftCtrl, Key.Z), PPKeyManager.GetKeyByCommand(Command.Undo));
         }
 
