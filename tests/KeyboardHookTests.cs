@@ -37,10 +37,10 @@ namespace Tests
             return keys;
         }
 
-        private void Write(object content)
+        private void Write(string content)
         {
             Directory.CreateDirectory(dir);
-            File.WriteAllText(SettingFile, JsonConvert.SerializeObject(content));
+            File.WriteAllText(SettingFile, content);
         }
 
         [Fact]
@@ -82,7 +82,7 @@ namespace Tests
         [Fact]
         public void OldFormatFileGainsNewCommandsAndAVersion()
         {
-            Write(new Dictionary<Command, Key[]> { { Command.Undo, Sorted(Key.LeftAlt, Key.U) } });
+            Write(JsonConvert.SerializeObject(new Dictionary<Command, Key[]> { { Command.Undo, Sorted(Key.LeftAlt, Key.U) } }));
 
             Assert.True(PPKeyManager.Load(dir));
 
@@ -96,11 +96,11 @@ namespace Tests
         [Fact]
         public void VersionOneFileGainsMinMaximize()
         {
-            Write(new SaveObject
+            Write(JsonConvert.SerializeObject(new SaveObject
             {
                 Version = new Version(1, 0, 0, 0),
                 SettingTable = new Dictionary<Command, Key[]> { { Command.Undo, Sorted(Key.LeftAlt, Key.U) } }
-            });
+            }));
 
             Assert.True(PPKeyManager.Load(dir));
 
@@ -114,8 +114,7 @@ namespace Tests
         [Fact]
         public void FileWithUnknownCommandsIsDeletedAndDefaultsLoad()
         {
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(SettingFile, "{\"Version\":\"2.0.0.0\",\"SettingTable\":{\"NoSuchCommand\":[44]}}");
+            Write("{\"Version\":\"2.0.0.0\",\"SettingTable\":{\"NoSuchCommand\":[44]}}");
 
             Assert.True(PPKeyManager.InitSetting(dir));
 

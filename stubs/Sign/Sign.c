@@ -29,7 +29,6 @@ typedef void (*KeyPressFunction)(int keyId);
 typedef void (*DeviceStatusFunction)(int status);
 
 static int status = RET_SUCCESS;
-static int driverMode = 0;
 static TouchInfoFunction touchCallback;
 static KeyPressFunction keyCallback;
 static DeviceStatusFunction statusCallback;
@@ -55,8 +54,7 @@ int GetDeviceInfo(DeviceInfo *info)
 /* Returns 1 once in driver mode and 0 once in ink mode. */
 int SetRunInDriverMode(int bMode)
 {
-    driverMode = bMode != 0;
-    return driverMode;
+    return bMode != 0;
 }
 
 int SetCholesterolRemoval(int bMode) { return RET_SUCCESS; }
