@@ -59,7 +59,7 @@ namespace KeyboardHook
                 else if (HasCtrl) r += "Ctrl";
                 else if (HasAlt) r += "Alt";
                 if(key3!= Key.None)
-                    r += " + " + NativeMethods.KeyCodeToFriendlyString(key3);
+                    r += (r.Length > 0 ? " + " : "") + NativeMethods.KeyCodeToFriendlyString(key3);
                 // An empty Keys array, with no modifiers and no main key, is shown as "---".
                 return string.IsNullOrEmpty(r) ? "---" : r;
             }

@@ -244,7 +244,7 @@ namespace KeyboardHook
                 DialogResult = true;
                 return;
             }
-            else if (comboKeys.Count < 2)
+            else if (comboKeys.Count < 2 || this.key3 == Key.None)
                 return;
 
             Key[] ks = comboKeys.ToArray();
@@ -365,11 +365,11 @@ namespace KeyboardHook
             ExitKeyMode();
             KeyList1[0].IsSelectable = KeyList1[1].IsSelectable = KeyList1[2].IsSelectable = true;
             KeyList2[0].IsSelectable = KeyList2[1].IsSelectable = KeyList2[2].IsSelectable = true;
-            // Selecting index 3 in each combo also fires the selection handlers. key3 still holds
-            // the old key at that point, so the reserved check can briefly run against it.
+            // Selecting index 3 in each combo also fires the selection handlers, so key3 is cleared
+            // first and the reserved check cannot run against the old key.
+            key3 = Key.None;
             cbKey1.SelectedIndex = cbKey2.SelectedIndex = 3;
             this.tbKey3.Text = null;
-            key3 = Key.None;
         }
 
         private void TitleGrid_OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)

@@ -258,14 +258,14 @@ namespace KeyboardHook
             WriteLog(LOG_LEVEL.DEBUG, $"Sending WM_HOTKEY event: " + e.Command.ToString());
             CommandEvent?.Invoke(null, e);
         }
-        private static async void PPKeyHook_CompositeKeyEvent(object sender, KeyEventArgs e)
+        private static void PPKeyHook_CompositeKeyEvent(object sender, KeyEventArgs e)
         {
             if (e.Keys == null)
                 return;
             WriteLog(LOG_LEVEL.DEBUG, $"PPKeyHook_CompositeKeyEvent raw={string.Join(",", e.Keys)}");
-            // The key work runs on a thread-pool thread. CommandEvent is therefore raised off the
-            // hook's thread through ThreadAwareRaise.
-            await Task.Run(() => { DoKeyWork(e); });
+            // The key work runs on the hook's thread, the same thread that changes the table, and
+            // CommandEvent is raised through ThreadAwareRaise.
+            DoKeyWork(e);
             WriteLog(LOG_LEVEL.DEBUG, $"PPKeyHook_CompositeKeyEvent done.");
         }
 

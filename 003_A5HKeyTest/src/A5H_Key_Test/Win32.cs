@@ -90,8 +90,11 @@ namespace A5H_Key_Test
             var mem = Marshal.AllocHGlobal(Marshal.SizeOf(devBroadcastDeviceinterface));
             Marshal.StructureToPtr(devBroadcastDeviceinterface, mem, true);
 
-            // A flags value of 0 tells the system the recipient is a window handle.
-            return RegisterDeviceNotification(handle, mem, 0);
+            // A flags value of 0 tells the system the recipient is a window handle. The system
+            // copies the filter, so it is freed once the call returns.
+            var notification = RegisterDeviceNotification(handle, mem, 0);
+            Marshal.FreeHGlobal(mem);
+            return notification;
         }
     }
 }
