@@ -33,7 +33,7 @@ namespace A5H
 
         private readonly TouchInfoFunction touchFunctionPointer;
 
-        private readonly DeviceStatusFunction deviceStatusPinter;
+        private readonly DeviceStatusFunction deviceStatusPointer;
 
         private bool isInited = false;
 
@@ -52,8 +52,8 @@ namespace A5H
         {
             // 讓 GC 知道程式一直有在參考
             keyPressFunctionPointer = OnA5HKeyPressed;
-            touchFunctionPointer = OnA5HTocuh;
-            deviceStatusPinter = OnA5HDeviceStatus;
+            touchFunctionPointer = OnA5HTouch;
+            deviceStatusPointer = OnA5HDeviceStatus;
         }
 
         #region ITablet
@@ -196,7 +196,7 @@ namespace A5H
                     return ret;
                 }
 
-                ret = A5HNative.RegisterDeviceStatusCallBack(deviceStatusPinter);
+                ret = A5HNative.RegisterDeviceStatusCallBack(deviceStatusPointer);
                 WriteLog(LOG_LEVEL.INFO, "Initial() RegisterDeviceStatusCallBack result=" + ret);
 
                 // The status-callback result does not block initialisation: isInited is set and
@@ -299,7 +299,7 @@ namespace A5H
                     return ret;
                 }
 
-                ret = A5HNative.UnregisterDeviceStatusCallBack(deviceStatusPinter);
+                ret = A5HNative.UnregisterDeviceStatusCallBack(deviceStatusPointer);
                 WriteLog(LOG_LEVEL.INFO, "Uninitial() UnregisterDeviceStatusCallBack result=" + ret);
 
                 return ret;
@@ -324,7 +324,7 @@ namespace A5H
         /// The result is returned to the native caller. With no pressure range known, every touch
         /// reports full pressure 1; otherwise raw 4096 over a range of 8191 gives about 0.5.
         /// </summary>
-        private int OnA5HTocuh(TouchInfo info)
+        private int OnA5HTouch(TouchInfo info)
         {
             float pressure = 0;
             if(deviceInfo.pressureLevel <= 0)
@@ -337,7 +337,7 @@ namespace A5H
             }
             else
             {
-                pressure = (float)info.Pressure / (float)deviceInfo.pressureLevel;
+                pressure = (float)info.Pressure / deviceInfo.pressureLevel;
             }    
 
             TabletEvent?.Invoke(this, new TabletEventArgs()
