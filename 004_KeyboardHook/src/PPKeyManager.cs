@@ -175,7 +175,7 @@ namespace KeyboardHook
             return StartResult.AsAdminSuccess;
         }
 
-        public static bool InitV2(string saveDirecroty)
+        public static bool InitV2(string saveDirectory)
         {
             // The handler must exist before RegisterHotkeys, because its window handle receives
             // WM_HOTKEY.
@@ -189,7 +189,7 @@ namespace KeyboardHook
             PPKeyHook.CompositeKeyEvent += PPKeyHook_CompositeKeyEvent;
 
             //Load setting from file
-            if (!Load(saveDirecroty))
+            if (!Load(saveDirectory))
             {
                 LoadDefault();
             }
@@ -273,21 +273,21 @@ namespace KeyboardHook
 
         private static void RegisterHotkeys()
         {
-            // Alt plus F13, F14 and F15, with auto-repeat suppressed. They are registered with ids
-            // 50, 51 and 52 on the handler's window.
+            // Alt plus F13, F14 and F15, with auto-repeat suppressed. Each is registered on the
+            // handler's window with its Command value as the id, which WM_HOTKEY hands back.
             const uint MOD_ALT = 0x0001;
             const uint MOD_NOREPEAT = 0x4000;
             const uint modFlags = MOD_ALT | MOD_NOREPEAT;
             uint keyCode = (uint)System.Windows.Input.KeyInterop.VirtualKeyFromKey(Key.F13);
-            if (NativeMethods.RegisterHotKey(messageHandler.MyHandle, 50, modFlags, keyCode))
+            if (NativeMethods.RegisterHotKey(messageHandler.MyHandle, (int)Command.A5H_A, modFlags, keyCode))
                 registeredHotkeys.Add(Command.A5H_A);
 
             keyCode = (uint)System.Windows.Input.KeyInterop.VirtualKeyFromKey(Key.F14);
-            if (NativeMethods.RegisterHotKey(messageHandler.MyHandle, 51, modFlags, keyCode))
+            if (NativeMethods.RegisterHotKey(messageHandler.MyHandle, (int)Command.A5H_B, modFlags, keyCode))
                 registeredHotkeys.Add(Command.A5H_B);
 
             keyCode = (uint)System.Windows.Input.KeyInterop.VirtualKeyFromKey(Key.F15);
-            if (NativeMethods.RegisterHotKey(messageHandler.MyHandle, 52, modFlags, keyCode))
+            if (NativeMethods.RegisterHotKey(messageHandler.MyHandle, (int)Command.A5H_Del, modFlags, keyCode))
                 registeredHotkeys.Add(Command.A5H_Del);
         }
 
