@@ -228,7 +228,7 @@ namespace Utility
                         int level = Convert.ToInt32(TempLog);
                         // Only a DWORD value of 1..4 counts as an existing setting. Anything else
                         // is overwritten with the default by WriteLevel.
-                        if (level > 0 && level <= 4)
+                        if (level >= (int)LOG_LEVEL.LL_SERIOUS_ERROR && level <= (int)LOG_LEVEL.LL_TRACE_LOG)
                             exist = true;
                     }
                     key.Close();
