@@ -33,7 +33,7 @@ namespace A5H_Key_Test
             PPKeyManager.CommandEvent -= PPKeyManager_CommandEvent;
             PPKeyManager.UnInitV2();
 
-            a5h.ButtonEventRaw -= A5h_ButtonEvent;
+            a5h.ButtonEventRaw -= A5h_ButtonEventRaw;
             a5h.DeviceEvent -= A5h_DeviceEvent;
             a5h.TabletEvent -= A5h_TabletEvent;
 
@@ -82,7 +82,7 @@ namespace A5H_Key_Test
                 WriteLog("A5H SwitchMode error=" + i);
             }
 
-            a5h.ButtonEventRaw += A5h_ButtonEvent;
+            a5h.ButtonEventRaw += A5h_ButtonEventRaw;
             a5h.DeviceEvent += A5h_DeviceEvent;
             a5h.TabletEvent += A5h_TabletEvent;
 
@@ -127,7 +127,7 @@ namespace A5H_Key_Test
             WriteLog("A5H device event: " + e.Status);
         }
 
-        private void A5h_ButtonEvent(object sender, ButtonEventArgs e)
+        private void A5h_ButtonEventRaw(object sender, ButtonEventArgs e)
         {
             // The raw id is cast to the Keys enum for display. An id with no matching member
             // prints as its number.
@@ -184,12 +184,12 @@ namespace A5H_Key_Test
 
                         if (dbch_hdr.dbch_devicetype == Win32.DbtDeviceType.DBT_DEVTYP_DEVICEINTERFACE)
                         {
-                            var volume = Marshal.PtrToStructure<Win32.DevBroadcastDeviceinterface>(lParam);
-                            WriteLog("Device plugged: " + volume.Name);
+                            var deviceInterface = Marshal.PtrToStructure<Win32.DevBroadcastDeviceinterface>(lParam);
+                            WriteLog("Device plugged: " + deviceInterface.Name);
 
                             // Only this device triggers re-initialisation. Other arrivals are just
                             // logged.
-                            if (volume.Name.Contains("VID_256C&PID_5101"))
+                            if (deviceInterface.Name.Contains("VID_256C&PID_5101"))
                             {
                                 WriteLog("A5H init...");
                                 var ii = a5h.Initial();
@@ -221,10 +221,10 @@ namespace A5H_Key_Test
 
                         if (dbch_hdr.dbch_devicetype == Win32.DbtDeviceType.DBT_DEVTYP_DEVICEINTERFACE)
                         {
-                            var volume = Marshal.PtrToStructure<Win32.DevBroadcastDeviceinterface>(lParam);
-                            WriteLog("Device removed: " + volume.Name);
+                            var deviceInterface = Marshal.PtrToStructure<Win32.DevBroadcastDeviceinterface>(lParam);
+                            WriteLog("Device removed: " + deviceInterface.Name);
 
-                            if (volume.Name.Contains("VID_256C&PID_5101"))
+                            if (deviceInterface.Name.Contains("VID_256C&PID_5101"))
                             {
                                 WriteLog("A5H uninit...");
                                 var ii = a5h.Uninitial();
